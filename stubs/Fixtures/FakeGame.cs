@@ -122,6 +122,6 @@ internal static class FakeGame
     }
 
     private static uint NibSwap(uint x) => ((x << 4) & 0xF0F0F0F0u) | ((x >> 4) & 0x0F0F0F0Fu);
-    private static uint Enc(uint v) => NibSwap(~v ^ Key);
-    private static void PutBe(byte[] b, int o, uint v) { b[o] = (byte)(v >> 24); b[o + 1] = (byte)(v >> 16); b[o + 2] = (byte)(v >> 8); b[o + 3] = (byte)v; }
+    internal static uint Enc(uint v) => NibSwap(~v ^ Key);
+    internal static void PutBe(byte[] b, int o, uint v) { b[o] = (byte)(v >> 24); b[o + 1] = (byte)(v >> 16); b[o + 2] = (byte)(v >> 8); b[o + 3] = (byte)v; }
 }
