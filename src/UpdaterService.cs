@@ -108,15 +108,18 @@ internal sealed class UpdaterService
         using var output = File.Create(dest);
         var buffer = new byte[81920];
         long read = 0;
-        int n;
+        int n, reported = 0;
+        progress?.Invoke(0);
         while ((n = await input.ReadAsync(buffer, 0, buffer.Length)) > 0)
         {
             await output.WriteAsync(buffer, 0, n);
             read += n;
-            if (total > 0)
-                progress?.Invoke((int)(read * 100 / total));
+            var pct = total > 0 ? (int)(read * 100 / total) : 0;
+            if (pct != reported)
+                progress?.Invoke(reported = pct);
         }
-        progress?.Invoke(100);
+        if (reported != 100)
+            progress?.Invoke(100);
     }
 }
 

@@ -28,7 +28,7 @@ dotnet build "$repo/stubs/Server" -nologo -v q >/dev/null
 [ -d cdn ] || dotnet "$repo/stubs/Fixtures/bin/Debug/net10.0/Fixtures.dll" cdn cdn
 
 if [ -f server.pid ]; then kill "$(cat server.pid)" 2>/dev/null || true; sleep 1; fi
-nohup dotnet "$repo/stubs/Server/bin/Debug/net10.0/Server.dll" --content cdn --users "$repo/stubs/Server/users.txt" \
+setsid nohup dotnet "$repo/stubs/Server/bin/Debug/net10.0/Server.dll" --content cdn --users "$repo/stubs/Server/users.txt" \
     --cert server.crt --key server.key > server.log 2>&1 &
 echo $! > server.pid
 for _ in $(seq 60); do
