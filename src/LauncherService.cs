@@ -278,14 +278,19 @@ internal sealed class LauncherService
         try
         {
             if (DownloadSecurity.IsAllowedBrowserUrl(url, out var uri))
-                Process.Start(new ProcessStartInfo(uri!.AbsoluteUri) { UseShellExecute = true });
+                ShellOpen(uri!.AbsoluteUri);
         }
         catch
         {
         }
     }
 
-    public void OpenGameFolder() => Process.Start(new ProcessStartInfo(GameDir) { UseShellExecute = true });
+    public void OpenGameFolder() => ShellOpen(GameDir);
+
+    /// <summary>Opens a link or folder with the shell; under Mono on Linux, whose shell execute fails, with xdg-open.</summary>
+    private static void ShellOpen(string target) => Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+        ? new ProcessStartInfo("xdg-open", $"\"{target}\"") { UseShellExecute = false }
+        : new ProcessStartInfo(target) { UseShellExecute = true });
 
     private sealed class LoginReply
     {
