@@ -115,7 +115,8 @@ internal sealed class LauncherService
             }
             finally
             {
-                File.Delete(staged);
+                if (File.Exists(staged))
+                    File.Delete(staged);
             }
         }
 
