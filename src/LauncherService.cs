@@ -183,11 +183,9 @@ internal sealed class LauncherService
             return new HostsResult(false, false, false, S("hosts_write_fail", ex.Message));
         }
 
-        foreach (var name in HostsEditor.ManagedHostNames)
-        {
-            if (!HostsEditor.ContainsMapping(File.ReadAllText(HostsPath, Encoding.Latin1), ip, name))
-                return new HostsResult(false, changed, false, S("hosts_verify_fail"));
-        }
+        var written = File.ReadAllText(HostsPath, Encoding.Latin1);
+        if (!HostsEditor.ManagedHostNames.All(name => HostsEditor.ContainsMapping(written, ip, name)))
+            return new HostsResult(false, changed, false, S("hosts_verify_fail"));
         return new HostsResult(true, changed, false, S(changed ? "hosts_ok_updated" : "hosts_ok_present"));
     }
 
