@@ -60,14 +60,13 @@ internal sealed class SelfUpdateService
 
     public async Task<(bool, string?)> DownloadAndStageAsync(LauncherUpdateInfo info, Action<string, int> progress)
     {
-        if (!DownloadSecurity.IsFo3DownloadUrl(info.Url, out _))
-            return (false, "refused URL: " + info.Url);
+        // DownloadAsync refuses a URL that fails IsFo3DownloadUrl before anything is written.
         var exe = Elevation.LauncherPath;
         var staged = exe + ".download";
         try
         {
             var name = Path.GetFileName(exe);
-            await UpdaterService.DownloadAsync(info.Url!, staged,
+            await UpdaterService.DownloadAsync(info.Url ?? "", staged,
                 pct => progress(LauncherStrings.Format(_svc.GetLanguage(), "update_dl", name, pct), pct));
             if (!DownloadSecurity.HashEquals(DownloadSecurity.Sha256File(staged), info.Sha256))
                 return (false, "sha256 mismatch");
