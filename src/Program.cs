@@ -7,9 +7,10 @@ internal static class Program
     [STAThread]
     private static void Main()
     {
-        ApplicationConfiguration.Initialize();
-        // The DPI mode must be set before the first window is created.
+        // The DPI mode must be set before the first window is created, and before
+        // ApplicationConfiguration.Initialize, which may set a mode of its own.
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+        ApplicationConfiguration.Initialize();
         Application.Run(new MainForm());
     }
 }
