@@ -31,12 +31,12 @@ namespace FO3Launcher
         public static void Update(string path, IReadOnlyDictionary<string, byte[]> files)
         {
             // Back up the first time only; never overwrite an existing backup.
-            var hubBackup = path + ".bak-lang";
+            var backup = path + ".bak-lang";
             // An existing backup is kept, so a later restore goes back to the state when it was
             // first made, not the state at this call.
-            if (!File.Exists(hubBackup)) File.Copy(path, hubBackup);
+            if (!File.Exists(backup)) File.Copy(path, backup);
 
-            var appended = false;
+            var written = false;
             try
             {
                 var entries = Walk(ReadTable(path));
@@ -55,8 +55,8 @@ namespace FO3Launcher
                 }
                 // The flag is set before any write, so a failure during or after writing restores
                 // the backup. Validation failures above throw with the archive untouched.
-                if (inPlace.Count > 0) { appended = true; OverwriteSameSize(path, inPlace); }
-                if (toAppend.Count > 0) { appended = true; AppendAndRetarget(path, toAppend); }
+                if (inPlace.Count > 0) { written = true; OverwriteSameSize(path, inPlace); }
+                if (toAppend.Count > 0) { written = true; AppendAndRetarget(path, toAppend); }
                 // Verification re-reads each entry through the rewritten table, which also checks
                 // that the table points to the new data.
                 foreach (var kv in files)
@@ -65,9 +65,9 @@ namespace FO3Launcher
             }
             catch
             {
-                if (appended)
+                if (written)
                 {
-                    try { if (File.Exists(hubBackup)) File.Copy(hubBackup, path, true); }
+                    try { if (File.Exists(backup)) File.Copy(backup, path, true); }
                     catch { }
                 }
                 throw;
@@ -76,10 +76,10 @@ namespace FO3Launcher
 
         public static void ReplaceRaw(string path, IReadOnlyDictionary<string, byte[]> files)
         {
-            var hubBackup = path + ".bak-lang";
-            if (!File.Exists(hubBackup)) File.Copy(path, hubBackup);
+            var backup = path + ".bak-lang";
+            if (!File.Exists(backup)) File.Copy(path, backup);
 
-            var appended = false;
+            var written = false;
             try
             {
                 var entries = Walk(ReadTable(path));
@@ -96,7 +96,7 @@ namespace FO3Launcher
                 // When nothing differs, nothing is written, though a backup may already have been
                 // made.
                 if (toAppend.Count == 0) return;
-                appended = true;
+                written = true;
                 AppendAndRetarget(path, toAppend);
                 foreach (var kv in toAppend)
                     if (!Read(path, kv.Key).AsSpan().SequenceEqual(kv.Value))
@@ -104,9 +104,9 @@ namespace FO3Launcher
             }
             catch
             {
-                if (appended)
+                if (written)
                 {
-                    try { if (File.Exists(hubBackup)) File.Copy(hubBackup, path, true); }
+                    try { if (File.Exists(backup)) File.Copy(backup, path, true); }
                     catch { }
                 }
                 throw;
@@ -247,10 +247,10 @@ namespace FO3Launcher
                 throw new InvalidDataException("not a BIg4 archive");
             // headerSize covers the header plus the whole entry table, and is capped before
             // allocating.
-            var header = (int)Dec(Be(hdr, 12));              // headerSize, be@12
-            if (header < 16 || header > 8_000_000) throw new InvalidDataException("bad BIg4 header");
+            var headerSize = (int)Dec(Be(hdr, 12));          // headerSize, be@12
+            if (headerSize < 16 || headerSize > 8_000_000) throw new InvalidDataException("bad BIg4 header");
             fs.Position = 0;
-            var data = new byte[header];
+            var data = new byte[headerSize];
             fs.ReadExactly(data);
             return data;
         }
@@ -265,8 +265,8 @@ namespace FO3Launcher
             int pos = 17;
             for (int i = 0; i < count; i++)
             {
-                uint size = Dec(Be(table, pos));             // d field0
-                uint offset = Dec(Be(table, pos + 4));       // d field1
+                uint offset = Dec(Be(table, pos));           // d field0
+                uint size = Dec(Be(table, pos + 4));         // d field1
                 uint usize = Dec(Be(table, pos + 8));        // d field2
                 uint nameLen = Dec(Be(table, pos + 12));     // d field3
                 // This check keeps the name inside the table bytes.
@@ -274,18 +274,17 @@ namespace FO3Launcher
                     throw new InvalidDataException("bad BIg4 name");
                 // The name key is the low byte of field1, the entry's size. A size of 0x1234 gives
                 // the key 0x34, so changing a size means the name must be re-encoded.
-                int m = (int)offset & 0xFF;                  // name de-obfuscation key = low byte of field1
-                var nb = new byte[(int)nameLen];
+                int m = (int)size & 0xFF;                    // name de-obfuscation key = low byte of field1
+                var nb = new byte[nameLen];
                 for (int j = 0; j < nameLen; j++)
                 {
                     byte c = table[pos + 16 + j];
                     int x = ((c << 4) | (c >> 4)) & 0xFF;
                     nb[j] = (byte)(x ^ m);
-                    m = ((x != 0 ? x : (int)(offset & 0xFFu)) - 102) & 0xFF;
+                    m = ((x != 0 ? x : (int)(size & 0xFFu)) - 102) & 0xFF;
                 }
-                // Field0 is stored as Offset and field1 as Size, despite the local names;
                 // AppendAndRetarget writes the offset at Pos and the size at Pos + 4 to match.
-                list.Add(new BigEntry(pos, Encoding.Latin1.GetString(nb), (int)size, (int)offset, (int)usize));
+                list.Add(new BigEntry(pos, Encoding.Latin1.GetString(nb), (int)offset, (int)size, (int)usize));
                 pos += 17 + (int)nameLen;
             }
             return list;
