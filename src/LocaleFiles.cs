@@ -56,14 +56,14 @@ internal static class LocaleFiles
         }
 
         var locDir = Path.Combine(gameDir, "data", "loc");
-        var replacement = Path.Combine(locDir, "locale.ini");
+        var iniPath = Path.Combine(locDir, "locale.ini");
         try
         {
             Directory.CreateDirectory(locDir);
-            File.WriteAllBytes(replacement, bytes);
+            File.WriteAllBytes(iniPath, bytes);
             log?.Invoke(
                 $"locale.ini written bytes={bytes.Length} DEFAULT_LANGUAGE={DefaultLanguage(lang)} " +
-                $"AVAILABLE follows template path={replacement}");
+                $"AVAILABLE follows template path={iniPath}");
         }
         catch (Exception ex)
         {
@@ -71,7 +71,7 @@ internal static class LocaleFiles
         }
 
         // Both archive entries receive the same template bytes as the loose locale.ini.
-        var updates = new System.Collections.Generic.Dictionary<string, byte[]>(StringComparer.Ordinal)
+        var updates = new Dictionary<string, byte[]>(StringComparer.Ordinal)
         {
             ["locale.ini"] = bytes,
             ["locale@id.ini"] = bytes,
