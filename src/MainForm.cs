@@ -277,12 +277,12 @@ internal sealed class MainForm : Form
 
                 // The language pack must be in place before the hosts check and login. On failure
                 // the login stops and the busy state is cleared.
-                var packOk = await _svc.EnsureLanguagePackAsync(uiLang, (text, pct) => PostStatus(text, pct));
-                if (!packOk.Ok)
+                var pack = await _svc.EnsureLanguagePackAsync(uiLang, (text, pct) => PostStatus(text, pct));
+                if (!pack.Ok)
                 {
-                    PostError(packOk.Message);
+                    PostError(pack.Message);
                     PostStatus(_svc.LanguageNotice(uiLang), 15);
-                    PostToUi(new { type = "loginState", busy = false, ok = false, message = packOk.Message });
+                    PostToUi(new { type = "loginState", busy = false, ok = false, message = pack.Message });
                     break;
                 }
                 PostError("");
